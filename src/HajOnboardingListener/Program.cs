@@ -28,11 +28,11 @@ namespace MyInfoListener
 
             Console.WriteLine();
 
-            var timeLimitSeconds = TimeSpan.FromSeconds(10);
+            var timeLimit = TimeSpan.FromSeconds(10);
 
-            while (!Console.KeyAvailable && stopWatch.Elapsed < timeLimitSeconds)
+            while (!Console.KeyAvailable && stopWatch.Elapsed < timeLimit)
             {
-                Console.Write("\r" + $"{timeLimitSeconds.Subtract(stopWatch.Elapsed):ss} seconds left.");
+                Console.Write("\r" + $"{timeLimit.Subtract(stopWatch.Elapsed):ss} seconds left.");
             }
 
             ConsoleKey key;
